@@ -30,5 +30,16 @@ namespace RalveLix
 
         // Computed once at static init. Reflects the actual running Quantower version.
         public static readonly string UserAgent = BuildUserAgent();
+
+        /// <summary>
+        /// The environment variable CALVORIA_API_HOST (such as http://127.0.0.1:5057), when set,
+        /// replaces the scheme and host of a service URL. Unset, the URL stays as written.
+        /// </summary>
+        public static string ApiUrl(string url)
+        {
+            string host = Environment.GetEnvironmentVariable("CALVORIA_API_HOST");
+            if (string.IsNullOrWhiteSpace(host)) return url;
+            return host.Trim().TrimEnd('/') + url.Substring(url.IndexOf('/', url.IndexOf("://") + 3));
+        }
     }
 }

@@ -21,7 +21,7 @@ namespace RalveLix
     /// This is a chart overlay. A timer polls the service for the strike profile, majors and
     /// history, and painting draws from snapshots taken under dataLock.
     /// </summary>
-    public class TalveVia : Indicator
+    public class TalveVia2 : Indicator
     {
         // ================= TalveVia Version 1.3=================
         // - Quantower endpts:https://api.gex.bot/v2/quantower/*
@@ -31,7 +31,7 @@ namespace RalveLix
         // ================================================================
 
         private const string HeaderText = "CalvoRia AMP Version 1.3";
-        private const string BaseApiUrl = "https://api.gex.bot/v2/quantower";
+        private static string BaseApiUrl => CalvoRiaHeaders.ApiUrl("https://api.gex.bot/v2/quantower");
 
         // --- Inputs: API & Symbol ---
         [InputParameter("API Key", 0)]
@@ -404,7 +404,7 @@ namespace RalveLix
         /// SeparateWindow false draws on the price pane, so strikes and levels map onto the price
         /// axis.
         /// </summary>
-        public TalveVia()
+        public TalveVia2()
         {
             Name = "CalvoRia AMP";
             Description = "CalvoRia: profiles + major levels (Classic/State) + Gamma/Delta (State) + History + AutoMultiplier.";
@@ -529,7 +529,7 @@ namespace RalveLix
                 // NDX->NQ and SPX->ES request the additive model (price + premium). Every other
                 // pair requests the affine model (price * multiplier + premium).
                 string model = IsOneToOneFuturesPair() ? "additive" : "affine";
-                string url   = $"https://api.gex.bot/v2/futures/conversion?ticker={Ticker.Trim()}&future={FuturesTarget.Trim().ToUpper()}&model={model}";
+                string url   = CalvoRiaHeaders.ApiUrl($"https://api.gex.bot/v2/futures/conversion?ticker={Ticker.Trim()}&future={FuturesTarget.Trim().ToUpper()}&model={model}");
 
                 // The conversion endpoint is called with GET and without BuildPostRequest, so it
                 // has no JSON body or Accept header of its own.
@@ -949,7 +949,7 @@ namespace RalveLix
             // Quantower endpoint range:
             //   /v2/quantower/hist/{ticker}/classic/gex_full/majors/7
             string tickerLower = Ticker.Trim().ToLowerInvariant();
-            string url = $"https://api.gex.bot/v2/quantower/hist/{tickerLower}/classic/gex_full/majors/7";
+            string url = CalvoRiaHeaders.ApiUrl($"https://api.gex.bot/v2/quantower/hist/{tickerLower}/classic/gex_full/majors/7");
             string jsonBody = "{\"start\": " + startUnix + ", \"end\": " + endUnix + "}";
             var req = BuildPostRequest(url, jsonBody);
             try

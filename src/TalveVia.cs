@@ -301,7 +301,7 @@ namespace RalveLix
         public int StatusFontSize = 9;
 
         private const string HeaderText = "CalvoRia AMP Version 2.1";
-        private const string BaseApiUrl = "https://api.provider.example/v2/quantower";
+        private static string BaseApiUrl => CalvoRiaHeaders.ApiUrl("https://api.provider.example/v2/quantower");
 
         // ==================== STATE ====================
         private readonly object dataLock = new object();
@@ -603,8 +603,8 @@ namespace RalveLix
                 // NDX→NQ and SPX→ES are requested with the additive model. Every other pair is
                 // requested with the affine model.
                 string model = IsOneToOneFuturesPair() ? "additive" : "affine";
-                string url = $"https://api.provider.example/v2/futures/conversion?ticker={Ticker.Trim()}" +
-                             $"&future={FuturesTarget.Trim().ToUpper()}&model={model}";
+                string url = CalvoRiaHeaders.ApiUrl($"https://api.provider.example/v2/futures/conversion?ticker={Ticker.Trim()}" +
+                             $"&future={FuturesTarget.Trim().ToUpper()}&model={model}");
 
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 req.Headers.TryAddWithoutValidation("Authorization", "Basic " + ApiKey);
@@ -1067,7 +1067,7 @@ namespace RalveLix
         {
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Get, "https://api.provider.example/whoami");
+                using var req = new HttpRequestMessage(HttpMethod.Get, CalvoRiaHeaders.ApiUrl("https://api.provider.example/whoami"));
                 req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + keyAtStart);
                 req.Headers.TryAddWithoutValidation("X-calvoria-plugin", "v2.1");
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
