@@ -1550,7 +1550,7 @@ namespace RalveLix
                 int thck  = pt.IsLive ? liveThick  : histThick;
                 // Each series keeps its own last X, so the three tick types are thinned
                 // independently. lastX moves only when a tick is actually drawn.
-                if (HistShowCallGamma && pt.MajCallGamma != 0 && Math.Abs(x - lastCallX) >= minGapX)
+                if (HistShowCallGamma && pt.MajCallGamma != 0 && Math.Abs((long)x - lastCallX) >= minGapX)
                 {
                     int yc = (int)converter.GetChartY(ScaleLevelPrice(pt.MajCallGamma));
                     if (yc >= rect.Top && yc <= rect.Bottom)
@@ -1561,7 +1561,7 @@ namespace RalveLix
                     }
                 }
 
-                if (HistShowPutGamma && pt.MajPutGamma != 0 && Math.Abs(x - lastPutX) >= minGapX)
+                if (HistShowPutGamma && pt.MajPutGamma != 0 && Math.Abs((long)x - lastPutX) >= minGapX)
                 {
                     int yp = (int)converter.GetChartY(ScaleLevelPrice(pt.MajPutGamma));
                     if (yp >= rect.Top && yp <= rect.Bottom)
@@ -1572,7 +1572,7 @@ namespace RalveLix
                     }
                 }
 
-                if (HistShowZeroGamma && pt.ZeroGamma != 0 && Math.Abs(x - lastZeroX) >= minGapX)
+                if (HistShowZeroGamma && pt.ZeroGamma != 0 && Math.Abs((long)x - lastZeroX) >= minGapX)
                 {
                     int yz = (int)converter.GetChartY(ScaleLevelPrice(pt.ZeroGamma));
                     if (yz >= rect.Top && yz <= rect.Bottom)

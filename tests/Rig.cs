@@ -55,11 +55,12 @@ namespace RalveLix.Tests
         /// A 1000x700 chart over 5900..6100 and five days either side of now, with the indicator
         /// on the sample key, refreshing every second.
         /// </summary>
-        public T Start<T>(Action<T> setup = null) where T : Indicator, new()
+        public T Start<T>(Action<T> setup = null) where T : Indicator, new() => Start(new T(), setup);
+
+        public T Start<T>(T indicator, Action<T> setup = null) where T : Indicator
         {
-            var indicator = new T();
-            typeof(T).GetField("ApiKey").SetValue(indicator, Key);
-            typeof(T).GetField("RefreshInterval").SetValue(indicator, 1);
+            Set(indicator, "ApiKey", Key);
+            Set(indicator, "RefreshInterval", 1);
             setup?.Invoke(indicator);
             DateTime now = DateTime.UtcNow;
             new PriceChart(1000, 700, 5900, 6100, now.AddDays(-5), now.AddDays(5)).Attach(indicator);
@@ -68,11 +69,24 @@ namespace RalveLix.Tests
             return indicator;
         }
 
-        public T StartOk<T>(Action<T> setup = null) where T : Indicator, new()
+        public T StartOk<T>(Action<T> setup = null) where T : Indicator, new() => StartOk(new T(), setup);
+
+        public T StartOk<T>(T indicator, Action<T> setup = null) where T : Indicator
         {
-            var indicator = Start(setup);
+            Start(indicator, setup);
             WaitFor(() => Status(indicator).StartsWith("OK"), () => "status: " + Status(indicator));
             return indicator;
+        }
+
+        /// <summary>
+        /// History rows every minute of the last four days, so every session window holds some.
+        /// </summary>
+        public void WriteHistory(double callGamma, double putGamma, double zeroGamma)
+        {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var rows = Enumerable.Range(0, 4 * 24 * 60).Select(m =>
+                $"{{\"timestamp\": {now - 4 * 86400 + m * 60}, \"major_call_gamma\": {callGamma}, \"major_put_gamma\": {putGamma}, \"zero_gamma\": {zeroGamma}}}");
+            Write("hist/spx/classic/gex_full/majors/7", "[" + string.Join(",", rows) + "]");
         }
 
         public void Dispose()

@@ -182,10 +182,7 @@ namespace RalveLix.Tests
         public void History_ticks_show_the_session_then_live_points()
         {
             using var rig = new Rig();
-            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var rows = Enumerable.Range(0, 4 * 24 * 60).Select(m =>
-                $"{{\"timestamp\": {now - 4 * 86400 + m * 60}, \"major_call_gamma\": 6070, \"major_put_gamma\": 5930, \"zero_gamma\": 6080}}");
-            rig.Write("hist/spx/classic/gex_full/majors/7", "[" + string.Join(",", rows) + "]");
+            rig.WriteHistory(6070, 5930, 6080);
             var t = rig.StartOk<TalveVia>(i => i.ShowMposVol = false);
             WaitFor(() => Get<bool>(t, "historyFetched"), () => Get<string>(t, "historyStatus"));
 
@@ -234,6 +231,12 @@ namespace RalveLix.Tests
 
             var manual = rig.StartOk<TalveVia>(i => { i.ManualMultiplier = 0.5; i.ManualPremium = 3000; });
             AssertMoved(manual, p => p * 0.5 + 3000);
+
+            // A future that the service has no price for leaves prices as they are.
+            var unknown = rig.StartOk<TalveVia>(i => i.FuturesTarget = "ZZ");
+            Assert.Equal("Futures conv. failed HTTP 404", Get<string>(unknown, "multiplierStatus"));
+            using (var bitmap = Paint(unknown))
+                AssertBar(bitmap, unknown, 987, 6020, unknown.PositiveColor);
         }
 
         [Fact]
