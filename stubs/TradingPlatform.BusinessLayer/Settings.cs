@@ -18,11 +18,9 @@ namespace TradingPlatform.BusinessLayer
         public SettingItemSeparatorGroup(string text, int sortIndex)
         {
             Text = text;
-            SortIndex = sortIndex;
         }
 
         public string Text { get; }
-        public int SortIndex { get; }
         public string Key { get; set; }
         public bool DefaultExpandedState { get; set; }
     }
