@@ -367,6 +367,7 @@ namespace RalveLix
         private double maxAbsValue = 1.0;
         private MajorsData majors = new MajorsData();
         private string status = "Init";
+        private bool profileFetchFailed;
         private string historyStatus = "Hist: not started";
         private double _futuresMultiplier = 1.0;
         private volatile bool _conversionInProgress = false;
@@ -780,6 +781,7 @@ namespace RalveLix
                 }
 
                 // --- 1) Fetch profile data (per selected Data) ---
+                profileFetchFailed = false;
                 if (data == "gamma" || data == "delta")
                 {
                     await FetchGreeksAsync(data, agg).ConfigureAwait(false);
@@ -853,8 +855,10 @@ namespace RalveLix
                 if (type == "classic" && data == "gex" && ClassicGexSource.Equals("OI", StringComparison.OrdinalIgnoreCase))
                     modeStr = "GEX(OI)";
 
+                // A profile or greeks HTTP error keeps its status instead of OK.
                 lock (dataLock)
                 {
+                    if (profileFetchFailed) return;
                     lastUpdate = DateTime.Now;
                     status     = $"OK {Ticker} {SubscriptionType}/{AggregationPeriod} {modeStr} {lastUpdate:HH:mm:ss}";
                 }
@@ -1087,7 +1091,10 @@ namespace RalveLix
                     var errBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     // The response body is cut to 120 characters for the status text.
                     lock (dataLock)
+                    {
                         status = $"HTTP {(int)response.StatusCode} {response.ReasonPhrase} | {errBody.Substring(0, Math.Min(120, errBody.Length))}";
+                        profileFetchFailed = true;
+                    }
                     return;
                 }
 
@@ -1201,7 +1208,10 @@ namespace RalveLix
                 {
                     var errBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     lock (dataLock)
+                    {
                         status = $"HTTP {(int)response.StatusCode} {response.ReasonPhrase} | {errBody.Substring(0, Math.Min(120, errBody.Length))}";
+                        profileFetchFailed = true;
+                    }
                     return;
                 }
 
@@ -1717,7 +1727,7 @@ if (TextShowNetGexOi)
             Pen pen, double price, Color color, string label, List<int> usedLabelYs)
         {
             double scaled = ScaleLevelPrice(price);
-            if (scaled == 0) return;
+            if (price == 0) return;
 
             int y;
             try { y = (int)converter.GetChartY(scaled); }

@@ -329,6 +329,7 @@ namespace RalveLix
         private double[] maxChangeStrike;
         private double[] maxChangeValue;
         private string status = "Init";
+        private bool profileFetchFailed;
         private string historyStatus = "Hist: not started";
         private string multiplierStatus = "";
         private DateTime lastUpdate = DateTime.MinValue;
@@ -872,6 +873,7 @@ namespace RalveLix
                     if (_authFailed) return;
                 }
 
+                profileFetchFailed = false;
                 // Gamma/Delta replaces the profile bars. The GEX profile endpoint is then read
                 // only for zero gamma and the table sums.
                 if (data == "gamma" || data == "delta")
@@ -973,8 +975,10 @@ namespace RalveLix
                 if (type == "classic" && data == "gex" && ClassicGexSource.Equals("OI", StringComparison.OrdinalIgnoreCase))
                     shown = "GEX(OI)";
 
+                // A profile or greeks HTTP error keeps its status instead of OK.
                 lock (dataLock)
                 {
+                    if (profileFetchFailed) return;
                     lastUpdate = DateTime.Now;
                     status = $"OK {Ticker} {SubscriptionType}/{EffectiveAggregation} {shown} {lastUpdate:HH:mm:ss}";
                 }
@@ -1135,7 +1139,15 @@ namespace RalveLix
                     maxChangeValue = values;
                 }
             }
-            catch { }
+            catch
+            {
+                // A failed fetch drops the old numbers so the table does not show them as current.
+                lock (dataLock)
+                {
+                    maxChangeStrike = null;
+                    maxChangeValue = null;
+                }
+            }
         }
 
         /// <summary>
@@ -1390,6 +1402,7 @@ namespace RalveLix
                 lock (dataLock)
                 {
                     status = $"HTTP {(int)response.StatusCode} {response.ReasonPhrase} | {body.Substring(0, Math.Min(120, body.Length))}";
+                    profileFetchFailed = true;
                 }
                 return;
             }
@@ -1485,6 +1498,7 @@ namespace RalveLix
                 lock (dataLock)
                 {
                     status = $"HTTP {(int)response.StatusCode} {response.ReasonPhrase} | {body.Substring(0, Math.Min(120, body.Length))}";
+                    profileFetchFailed = true;
                 }
                 return;
             }
@@ -2140,8 +2154,8 @@ namespace RalveLix
         private void DrawLevel(Graphics gr, Rectangle rect, TradingPlatform.BusinessLayer.Chart.IChartWindowCoordinatesConverter converter, Pen pen, double price, Color color, string label, List<int> usedLabelYs)
         {
             double scaled = ScaleLevelPrice(price);
-            // A scaled price of exactly zero is treated as no level, and nothing is drawn.
-            if (scaled == 0) return;
+            // A level of zero is one the service left out, and nothing is drawn.
+            if (price == 0) return;
 
             int y;
             try { y = (int)converter.GetChartY(scaled); }

@@ -49,12 +49,12 @@ namespace RalveLix.Tests
         [Theory]
         [InlineData(typeof(TalveVia))]
         [InlineData(typeof(TalveVia2))]
-        public void An_http_error_on_the_profile_keeps_the_last_profile(Type type)
+        public void An_http_error_on_the_profile_is_reported_and_keeps_the_last_profile(Type type)
         {
             using var rig = new Rig();
             var t = rig.StartOk((Indicator)Activator.CreateInstance(type));
             File.Delete(Path.Combine(rig.Data, "spx/classic/zero.json"));
-            WaitRefresh(t);
+            WaitFor(() => !Get<bool>(t, "isProcessing") && Status(t).StartsWith("HTTP 404"), () => Status(t));
             using var bitmap = Paint(t);
             AssertPixel(bitmap, 987, Y(t, 6020), Over(Get<Color>(t, "PositiveColor"), 180));
         }
