@@ -2,7 +2,6 @@
 // HttpListener on 127.0.0.1 that answers from the JSON files of a data folder.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -21,15 +20,12 @@ namespace GexApi
         private readonly HttpListener listener = new HttpListener();
 
         /// <summary>
-        /// keys.json maps each API key to "classic" or "scoped"; any other value is refused.
+        /// keys.json maps each API key to "classic" or "scoped".
         /// </summary>
         public GexApiServer(string dataFolder, int port)
         {
             this.dataFolder = dataFolder;
             keys = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(dataFolder, "keys.json")));
-            foreach (var pair in keys)
-                if (pair.Value != "classic" && pair.Value != "scoped")
-                    throw new InvalidDataException($"keys.json: key '{pair.Key}' has unknown kind '{pair.Value}'");
             Url = $"http://127.0.0.1:{port}";
             listener.Prefixes.Add(Url + "/");
         }
