@@ -502,7 +502,7 @@ namespace RalveLix
             request.Headers.TryAddWithoutValidation("Authorization", "Basic " + ApiKey);
             request.Headers.TryAddWithoutValidation("Accept", "application/json");
             request.Headers.TryAddWithoutValidation("X-calvoria-client", "quantower");
-            request.Headers.TryAddWithoutValidation("X-calvoria-plugin", "v2.1");
+            request.Headers.TryAddWithoutValidation("X-calvoria-plugin", CalvoRiaHeaders.Plugin);
             return request;
         }
 
@@ -610,7 +610,7 @@ namespace RalveLix
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 req.Headers.TryAddWithoutValidation("Authorization", "Basic " + ApiKey);
                 req.Headers.TryAddWithoutValidation("X-calvoria-client", "quantower");
-                req.Headers.TryAddWithoutValidation("X-calvoria-plugin", "v2.1");
+                req.Headers.TryAddWithoutValidation("X-calvoria-plugin", CalvoRiaHeaders.Plugin);
                 var resp = await httpClient.SendAsync(req).ConfigureAwait(false);
 
                 if (resp.IsSuccessStatusCode)
@@ -1073,7 +1073,7 @@ namespace RalveLix
             {
                 using var req = new HttpRequestMessage(HttpMethod.Get, CalvoRiaHeaders.ApiUrl("https://api.provider.example/whoami"));
                 req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + keyAtStart);
-                req.Headers.TryAddWithoutValidation("X-calvoria-plugin", "v2.1");
+                req.Headers.TryAddWithoutValidation("X-calvoria-plugin", CalvoRiaHeaders.Plugin);
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
                 using var resp = await httpClient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
 
