@@ -534,7 +534,7 @@ namespace RalveLix
 
                 // The conversion endpoint is called with GET and without BuildPostRequest, so it
                 // has no JSON body or Accept header of its own.
-                using var req = new HttpRequestMessage(new HttpMethod("GET"), url);
+                using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 req.Headers.TryAddWithoutValidation(
                     "Authorization", "Basic " + ApiKey);
                 req.Headers.TryAddWithoutValidation(
@@ -816,7 +816,7 @@ namespace RalveLix
                             // Live points are stamped with the fetch time, not a server time.
                             historyMajors.Add(new HistoryMajorPoint
                             {
-                                TimeUtc       = DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Utc),
+                                TimeUtc       = DateTime.UtcNow,
                                 MajCallGamma  = apiMajors.mpos_vol,
                                 MajPutGamma   = apiMajors.mneg_vol,
                                 ZeroGamma     = apiMajors.zero_gamma,
@@ -1057,7 +1057,6 @@ namespace RalveLix
                 // Timestamps are Unix seconds. Rows without one are skipped, and missing levels
                 // become 0, which DrawHistoryMajors does not draw.
                 var dt  = DateTimeOffset.FromUnixTimeSeconds(item["timestamp"].Value<long>()).UtcDateTime;
-                dt = DateTime.SpecifyKind(dt, DateTimeKind.Utc);
                 double callG = item["major_call_gamma"] != null ? ToDouble(item["major_call_gamma"]) : 0;
                 double putG  = item["major_put_gamma"]  != null ? ToDouble(item["major_put_gamma"])  : 0;
                 double zeroG = item["zero_gamma"]       != null ? ToDouble(item["zero_gamma"])       : 0;
@@ -1600,8 +1599,7 @@ namespace RalveLix
             double greekPos, double greekNeg, double longG, double shortG, double drr)
         {
             // Build lines with per-line colors
-            var useLocale = StatusUseLocaleFormatting;
-            var culture = useLocale ? CultureInfo.CurrentCulture : CultureInfo.InvariantCulture;
+            var culture = StatusUseLocaleFormatting ? CultureInfo.CurrentCulture : CultureInfo.InvariantCulture;
             // The decimals are clamped to 0-10 before building the "N" format string.
             int dec = Math.Max(0, Math.Min(10, StatusValueDecimals));
             string subInfo = (SubscriptionType ?? "Classic").Trim().ToLowerInvariant();
@@ -1615,14 +1613,14 @@ if (TextShowNetGexVol)
     // The profile sums are preferred and the majors' net values are the fallback. A final 0 omits
     // the line.
     double val = (sumVol != 0 ? sumVol : m.net_gex_vol);
-    if (val != 0) lines.Add(("Net GEX: " + val.ToString("N" + dec.ToString(), culture), Color.LimeGreen));
+    if (val != 0) lines.Add(("Net GEX: " + val.ToString("N" + dec, culture), Color.LimeGreen));
 }
 
 // Net GEX (OI)
 if (TextShowNetGexOi)
 {
     double val = (sumOi != 0 ? sumOi : m.net_gex_oi);
-    if (val != 0) lines.Add(("Net GEX (OI): " + val.ToString("N" + dec.ToString(), culture), Color.DeepSkyBlue));
+    if (val != 0) lines.Add(("Net GEX (OI): " + val.ToString("N" + dec, culture), Color.DeepSkyBlue));
 }
 
             // Major Positive (Vol) -> mpos
@@ -1641,7 +1639,7 @@ if (TextShowNetGexOi)
             }
 
             if (TextShowDeltaReversal && drr != 0)
-                lines.Add(("Delta Reversal: " + drr.ToString("N" + dec.ToString(), culture), Color.Orange));
+                lines.Add(("Delta Reversal: " + drr.ToString("N" + dec, culture), Color.Orange));
 
             if (TextShowGreekMajors)
             {
@@ -1956,8 +1954,7 @@ if (TextShowNetGexOi)
                 }
 
                 // keep inside the profile lane
-                dotX = Math.Max((splitMode ? profileLeft : profileLeft) + dotHalf,
-                                Math.Min((splitMode ? profileRight : profileRight) - dotHalf, dotX));
+                dotX = Math.Max(profileLeft + dotHalf, Math.Min(profileRight - dotHalf, dotX));
                 int colorIdx = priorIndices[i];
                 using var dotBrush = new SolidBrush(priorColors[colorIdx]);
                 gr.FillEllipse(dotBrush, dotX - dotHalf, y - dotHalf, DotSize, DotSize);
@@ -2031,7 +2028,7 @@ if (TextShowNetGexOi)
             // The decimals are clamped to 0-10, and the invariant culture always uses "." as the
             // separator.
             int dec = Math.Max(0, Math.Min(10, PriceDecimals));
-            return price.ToString("F" + dec.ToString(), CultureInfo.InvariantCulture);
+            return price.ToString("F" + dec, CultureInfo.InvariantCulture);
         }
 
         private void RequestChartRedraw()

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Timers;
 using TradingPlatform.BusinessLayer;
-using RalveLix;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -931,7 +930,7 @@ namespace RalveLix
                                 majors = classicMajors;
                             historyMajors.Add(new HistoryMajorPoint
                             {
-                                TimeUtc = DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Utc),
+                                TimeUtc = DateTime.UtcNow,
                                 MajCallGamma = classicMajors.mpos_vol,
                                 MajPutGamma = classicMajors.mneg_vol,
                                 ZeroGamma = classicMajors.zero_gamma,
@@ -1371,11 +1370,9 @@ namespace RalveLix
                 double putGamma = item["major_put_gamma"] != null ? ToDouble(item["major_put_gamma"]) : 0;
                 double zeroGamma = item["zero_gamma"] != null ? ToDouble(item["zero_gamma"]) : 0;
 
-                DateTime dtUtc = DateTime.SpecifyKind(dt, DateTimeKind.Utc);
-
                 result.Add(new HistoryMajorPoint
                 {
-                    TimeUtc = dtUtc,
+                    TimeUtc = dt,
                     MajCallGamma = callGamma,
                     MajPutGamma = putGamma,
                     ZeroGamma = zeroGamma,
