@@ -1473,9 +1473,9 @@ namespace RalveLix
                 }
             }
 
-            double emZG = (profileZGSnapshot != 0) ? profileZGSnapshot : majorsSnapshot.zero_gamma;
+            double profileZero = (profileZGSnapshot != 0) ? profileZGSnapshot : majorsSnapshot.zero_gamma;
             DrawProfile(gr, rect, converter, directionRight, dataSnapshot, maxAbs,
-                majorsSnapshot.mpos_vol, majorsSnapshot.mneg_vol, emZG, dotScale);
+                majorsSnapshot.mpos_vol, majorsSnapshot.mneg_vol, profileZero, dotScale);
 
             DrawProfileSeparator(gr, rect, directionRight);
             }
@@ -1743,7 +1743,7 @@ if (TextShowNetGexOi)
             // A new font and brushes are created for each labeled level and disposed after
             // drawing.
             using var font = new Font("Arial", 7, FontStyle.Regular);
-            using var tbg  = new SolidBrush(Color.White);
+            using var textBrush = new SolidBrush(Color.White);
             using var bg   = new SolidBrush(Color.FromArgb(160, Color.Black));
 
             var size = gr.MeasureString(lbl, font);
@@ -1765,7 +1765,7 @@ if (TextShowNetGexOi)
             usedLabelYs.Add(yy);
 
             gr.FillRectangle(bg, x - 2, yy - 1, size.Width + 4, size.Height + 2);
-            gr.DrawString(lbl, font, tbg, x, yy);
+            gr.DrawString(lbl, font, textBrush, x, yy);
         }
 
         private int ResolveLabelOverlap(int y, Rectangle rect, int gap, List<int> used)
