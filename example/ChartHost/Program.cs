@@ -1,5 +1,5 @@
 // Example host: plays the trading platform's part for one indicator of the plug-in.
-//   ChartHost <TalveVia|TalveVia2> <out.png> <low>:<high> [Field=Value ...] [--seconds N]
+//   ChartHost <TalveVia|TalveVia2> <out.png> <low>:<high> [Field=Value ...]
 //   ChartHost <TalveVia|TalveVia2> --settings
 using System;
 using System.Drawing;
@@ -18,7 +18,7 @@ namespace ChartHost
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: ChartHost <TalveVia|TalveVia2> <out.png> <low>:<high> [Field=Value ...] [--seconds N]");
+                Console.Error.WriteLine("usage: ChartHost <TalveVia|TalveVia2> <out.png> <low>:<high> [Field=Value ...]");
                 Console.Error.WriteLine("       ChartHost <TalveVia|TalveVia2> --settings");
                 return 2;
             }
@@ -44,20 +44,14 @@ namespace ChartHost
             string[] range = args[2].Split(':');
             double low = double.Parse(range[0], CultureInfo.InvariantCulture);
             double high = double.Parse(range[1], CultureInfo.InvariantCulture);
-            int seconds = 5;
             for (int i = 3; i < args.Length; i++)
-            {
-                if (args[i] == "--seconds")
-                    seconds = int.Parse(args[++i], CultureInfo.InvariantCulture);
-                else
-                    SetField(indicator, args[i]);
-            }
+                SetField(indicator, args[i]);
 
             DateTime now = DateTime.UtcNow;
             var chart = new PriceChart(1000, 700, low, high, now.AddHours(-24), now);
             chart.Attach(indicator);
             indicator.Init();
-            for (int i = 0; i < seconds; i++)
+            for (int i = 0; i < 5; i++)
             {
                 Thread.Sleep(1000);
                 indicator.Update(new UpdateArgs());
